@@ -70,8 +70,8 @@ internal sealed class ApiClient : IDisposable
         // Size must be positive and match the Content-Length before writing starts; a missing
         // header fails too.
         if (expectedSize <= 0 || length != expectedSize) throw new InvalidDataException("El tamaño anunciado de la actualización no coincide.");
-        await using Stream source = await response.Content.ReadAsStreamAsync(cancellation);
-        await using FileStream target = new(destination, FileMode.Create, FileAccess.Write, FileShare.None);
+        using Stream source = await response.Content.ReadAsStreamAsync(cancellation);
+        using FileStream target = new(destination, FileMode.Create, FileAccess.Write, FileShare.None);
         await source.CopyToAsync(target, cancellation);
         // Checked again after copying to catch a truncated stream.
         if (target.Length != expectedSize) throw new InvalidDataException("La descarga quedó incompleta.");

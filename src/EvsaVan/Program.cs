@@ -1,0 +1,137 @@
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Forms;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace EvsaVan;
+
+internal static class Program
+{
+    private const string TaskName = "\"Elbevan Agent\"";
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+        switch (args.FirstOrDefault())
+        {
+            case null:
+                ApplicationConfiguration.Initialize();
+                Application.Run(new MainForm());
+                break;
+            case "--setup": Elevated(() => SetupAsync(args.ElementAtOrDefault(1) == "permanent", args.Contains("--media-consent"))); break;
+            case "--disable": Elevated(DisableAsync); break;
+            case "--agent": RunAgent(args[1], args.ElementAtOrDefault(2) == "--parent" ? int.Parse(args[3]) : 0); break;
+            case "--finish-update": FinishUpdateAsync(args[1], args[2]).GetAwaiter().GetResult(); break;
+        }
+    }
+
+    /// <summary>
+    /// Starts this exe again with administrator rights; a declined prompt throws.
+    /// </summary>
+    internal static void RelaunchElevated(string arguments) =>
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, arguments) { UseShellExecute = true, Verb = "runas" });
+
+    /// <summary>
+    /// The elevated modes tell the user their outcome, failures included.
+    /// </summary>
+    private static void Elevated(Func<Task<string>> work)
+    {
+        ApplicationConfiguration.Initialize();
+        try
+        {
+            MessageBox.Show(work().GetAwaiter().GetResult(), "EvsaVan", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show("No se pudo completar la operación.\n\n" + ex.Message, "EvsaVan", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    /// <summary>
+    /// Registers the device, keeps its identity, installs the approved RustDesk and starts the
+    /// agent: through the scheduled task when permanent, else as a child that outlives this
+    /// process only until it notices.
+    /// </summary>
+    private static async Task<string> SetupAsync(bool permanent, bool mediaConsent)
+    {
+        EnrollmentOverlay overlay = EnrollmentOverlayReader.Read();
+        RegistrationResponse registration;
+        using (var anonymous = new ApiClient(overlay.ApiBase))
+            registration = await anonymous.RegisterAsync(overlay.Invite, permanent ? "permanent" : "temporary", mediaConsent, CancellationToken.None);
+        var config = new AgentConfiguration(overlay.ApiBase, registration.AgentToken, Paths.RustDesk, mediaConsent);
+        string configPath = permanent ? Paths.PermanentConfig : Paths.TemporaryConfig;
+        SecretStore.Save(configPath, config, permanent);
+
+        Directory.CreateDirectory(Paths.UpdateDirectory);
+        string installer = Path.Combine(Paths.UpdateDirectory, "rustdesk-" + registration.RustDesk.Version + ".download");
+        using (var api = new ApiClient(config.ApiBase, config.AgentToken))
+            await api.DownloadAsync(registration.RustDesk.DownloadUrl, installer, registration.RustDesk.Size, CancellationToken.None);
+        await RustDeskManager.InstallApprovedUpdateAsync(installer, registration.RustDesk, config, CancellationToken.None);
+        try { File.Delete(installer); } catch { }
+
+        string agent = $"\"{Environment.ProcessPath}\" --agent \"{configPath}\"";
+        if (permanent)
+        {
+            await RustDeskManager.RunAsync("schtasks.exe", $"/Create /TN {TaskName} /TR \"{agent.Replace("\"", "\\\"")}\" /SC ONSTART /RU SYSTEM /RL HIGHEST /F", 15000, CancellationToken.None);
+            await RustDeskManager.RunAsync("schtasks.exe", $"/Run /TN {TaskName}", 15000, CancellationToken.None);
+            return "El soporte remoto permanente quedó habilitado.";
+        }
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"--agent \"{configPath}\" --parent {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
+        return "El soporte remoto está activo. Cierra este mensaje para terminarlo.";
+    }
+
+    /// <summary>
+    /// A failed call to the server does not stop the local removal.
+    /// </summary>
+    private static async Task<string> DisableAsync()
+    {
+        AgentConfiguration config = SecretStore.Load(Paths.PermanentConfig, true);
+        using (var api = new ApiClient(config.ApiBase, config.AgentToken))
+            try { await api.DisableAsync(); } catch { }
+        // Ending a task that is not running is no reason to stop.
+        try { await RustDeskManager.RunAsync("schtasks.exe", $"/End /TN {TaskName}", 15000, CancellationToken.None); } catch { }
+        await RustDeskManager.RunAsync("schtasks.exe", $"/Delete /TN {TaskName} /F", 15000, CancellationToken.None);
+        await RustDeskManager.UninstallAsync(config.RustDeskPath);
+        File.Delete(Paths.PermanentConfig);
+        return "El soporte remoto quedó deshabilitado.";
+    }
+
+    /// <summary>
+    /// The agent ends when its worker does: the parent gone, no identity, or a self-update.
+    /// </summary>
+    private static void RunAgent(string configPath, int parentPid)
+    {
+        HostApplicationBuilder builder = Host.CreateApplicationBuilder();
+        builder.Services.AddSingleton(new AgentOptions(configPath, parentPid));
+        builder.Services.AddHostedService<AgentWorker>();
+        using IHost host = builder.Build();
+        host.Start();
+        host.Services.GetServices<IHostedService>().OfType<AgentWorker>().Single().ExecuteTask!
+            .ContinueWith(_ => host.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication());
+        host.WaitForShutdown();
+    }
+
+    /// <summary>
+    /// Runs from the staged build: replaces the installed exe, which stays locked for a while
+    /// after the old agent stops, reports the outcome and starts the task again.
+    /// </summary>
+    private static async Task FinishUpdateAsync(string actionId, string target)
+    {
+        AgentConfiguration config = SecretStore.Load(Paths.PermanentConfig, true);
+        using (var api = new ApiClient(config.ApiBase, config.AgentToken))
+        {
+            try
+            {
+                for (int attempt = 1; ; attempt++)
+                {
+                    try { File.Copy(Environment.ProcessPath!, target, true); break; }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && attempt < 30) { await Task.Delay(1000); }
+                }
+                await api.ReportActionAsync(actionId, "succeeded", "Elbevan Agent fue actualizado.");
+            }
+            catch (Exception ex) { await api.ReportActionAsync(actionId, "failed", error: ex.Message); }
+        }
+        await RustDeskManager.RunAsync("schtasks.exe", $"/Run /TN {TaskName}", 15000, CancellationToken.None);
+    }
+}
