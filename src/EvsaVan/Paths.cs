@@ -17,8 +17,8 @@ internal static class Paths
     public static readonly string UpdateDirectory = Path.Combine(Root, "updates");
 
     /// <summary>
-    /// RustDesk's default install place.
+    /// RustDesk's default install place, made absolute for the config when ProgramFiles is empty.
     /// </summary>
-    public static readonly string RustDesk = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RustDesk", "rustdesk.exe");
+    public static readonly string RustDesk = Path.GetFullPath(Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "RustDesk", "rustdesk.exe"));
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -22,7 +23,13 @@ internal static class Program
             case "--setup": Elevated(() => SetupAsync(args.ElementAtOrDefault(1) == "permanent", args.Contains("--media-consent"))); break;
             case "--disable": Elevated(DisableAsync); break;
             case "--agent": RunAgent(args[1], args.ElementAtOrDefault(2) == "--parent" ? int.Parse(args[3]) : 0); break;
-            case "--finish-update": FinishUpdateAsync(args[1], args[2]).GetAwaiter().GetResult(); break;
+            case "--finish-update":
+                // The staged build runs from the update folder; its libraries stand beside the exe
+                // it replaces.
+                AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
+                    Path.Combine(Path.GetDirectoryName(args[2])!, new AssemblyName(e.Name).Name + ".dll") is var library && File.Exists(library)
+                        ? Assembly.LoadFrom(library) : null;
+                FinishUpdateAsync(args[1], args[2]).GetAwaiter().GetResult(); break;
         }
     }
 
