@@ -80,9 +80,8 @@ internal sealed class ApiClient : IDisposable
     private static async Task EnsureSuccess(HttpResponseMessage response)
     {
         if (response.IsSuccessStatusCode) return;
-        // A JSON body with an "error" string becomes the message; non-JSON bodies give a generic
-        // HTTP error. A JSON body without "error" throws KeyNotFoundException, which is not caught
-        // here.
+        // A JSON body with an "error" string becomes the message; non-JSON bodies and JSON bodies
+        // without "error" give a generic HTTP error.
         string content = await response.Content.ReadAsStringAsync();
         try
         {
@@ -90,7 +89,7 @@ internal sealed class ApiClient : IDisposable
             JsonElement error = document.RootElement.GetProperty("error");
             throw new InvalidOperationException(error.GetString() ?? $"Error HTTP {(int)response.StatusCode}");
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException)
         {
             throw new HttpRequestException($"Elbevan Server respondió HTTP {(int)response.StatusCode}.");
         }
