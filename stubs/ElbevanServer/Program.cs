@@ -23,9 +23,10 @@ app.Run(async context =>
     HttpRequest request = context.Request;
     string path = request.Path.Value ?? "";
     JsonNode? body = request.HasJsonContentType() ? await JsonNode.ParseAsync(request.Body) : null;
-    // Objects are printed one member a line, with nested values shortened to their brackets.
-    Console.WriteLine(request.Method + " " + path + string.Concat((body as JsonObject ?? []).Select(member =>
-        "\n  " + member.Key + "=" + (member.Value is JsonValue value ? value.ToString() : member.Value is JsonArray ? "[…]" : "{…}"))));
+    // Each request is printed at once, one member a line with nested values shortened to their
+    // brackets, and ends with an empty line.
+    string log = request.Method + " " + path + string.Concat((body as JsonObject ?? []).Select(member =>
+        "\n  " + member.Key + "=" + (member.Value is JsonValue value ? value.ToString() : member.Value is JsonArray ? "[…]" : "{…}")));
     string token = request.Headers.Authorization.ToString().Replace("Bearer ", "");
 
     if (path.Contains("/files/"))
@@ -33,13 +34,10 @@ app.Run(async context =>
         string file = Path.Combine(files, Path.GetFileName(path));
         await (File.Exists(file) ? Results.File(file) : Refuse(404, "Archivo no encontrado.")).ExecuteAsync(context);
     }
+    else if (path.EndsWith("/register/") && !invites.Contains(body?["invite"]?.ToString()))
+        await Refuse(403, "La invitación no es válida o ya fue usada.").ExecuteAsync(context);
     else if (path.EndsWith("/register/"))
     {
-        if (!invites.Contains(body?["invite"]?.ToString()))
-        {
-            await Refuse(403, "La invitación no es válida o ya fue usada.").ExecuteAsync(context);
-            return;
-        }
         token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         enabled[token] = true;
         await Results.Json(new { agentToken = token, rustDesk = Payload(rustDesk) }).ExecuteAsync(context);
@@ -65,6 +63,13 @@ app.Run(async context =>
         await Results.Json(new { }).ExecuteAsync(context);
     else
         await Refuse(404, "Ruta desconocida.").ExecuteAsync(context);
+    Console.WriteLine(log + "\n");
+
+    IResult Refuse(int status, string error)
+    {
+        log += "\n  refused " + status + ": " + error;
+        return Results.Json(new { error }, statusCode: status);
+    }
 
     JsonNode Payload(string name)
     {
@@ -80,9 +85,3 @@ app.Run(async context =>
 });
 
 app.Run();
-
-static IResult Refuse(int status, string error)
-{
-    Console.WriteLine("  refused " + status + ": " + error);
-    return Results.Json(new { error }, statusCode: status);
-}

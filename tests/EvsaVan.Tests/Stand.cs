@@ -31,11 +31,15 @@ public sealed class Stand : IDisposable
         File.AppendAllText(Exe, "\nELBEVAN_ENROLLMENT_V1\n{\"invite\":\"prueba\",\"apiBase\":\"" + ApiBase + "\"}\n");
         File.Copy(Path.Combine(Root, "stubs", "RustDesk", "bin", "Debug", "net48", "rustdesk.exe"), Path.Combine(Served, "rustdesk.exe"));
         // The server answers 5 s, which the agent raises to its floor of 15 s.
+        string request = "";
         Start("bash", $"\"{Root}/stubs/ElbevanServer/start.sh\" --urls https://localhost:5443 --invites prueba --files \"{Served}\" --heartbeat 5", line =>
         {
-            lock (_requests)
-                if (line.StartsWith("  ") && _requests.Count > 0) _requests[_requests.Count - 1] += "\n" + line.Trim();
-                else _requests.Add(line);
+            if (line != "") request += (request == "" ? "" : "\n") + line.Trim();
+            else if (request != "")
+            {
+                lock (_requests) _requests.Add(request);
+                request = "";
+            }
         });
         using var http = new HttpClient();
         WaitFor(() => { try { http.GetAsync(ApiBase + "/files/none").Result.Dispose(); return true; } catch { return false; } }, 120);
