@@ -68,7 +68,8 @@ internal static class Net48Compat
         public IEnumerable<T> DistinctBy<TKey>(Func<T, TKey> key)
         {
             var seen = new HashSet<TKey>();
-            return source.Where(item => seen.Add(key(item)));
+            foreach (T item in source)
+                if (seen.Add(key(item))) yield return item;
         }
     }
 

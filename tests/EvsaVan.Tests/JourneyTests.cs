@@ -28,6 +28,8 @@ public sealed class JourneyTests(Stand stand)
         Assert.Contains("media_permission=granted", registration);
         Assert.Contains("rustdesk_id=" + RustDeskId, stand.Expect(mark, "/heartbeat/", "auto_start=false"));
         Assert.True(File.Exists(Paths.TemporaryConfig));
+        string update = stand.Queue("{\"action\":\"update_rustdesk\",\"file\":\"rustdesk.exe\"}");
+        stand.Expect(mark, $"/actions/{update}/result/", "state=failed", "error=El modo temporal no admite actualización automática de RustDesk.");
 
         mark = stand.Requests.Length;
         Stand.Dismiss(() => stand.Requests.Skip(mark).Any(r => r.Contains("/disable/")));
