@@ -96,9 +96,9 @@ internal static class Program
         AgentConfiguration config = SecretStore.Load(Paths.PermanentConfig, true);
         using (var api = new ApiClient(config.ApiBase, config.AgentToken))
             try { await api.DisableAsync(); } catch { }
-        // Ending a task that is not running is no reason to stop.
+        // A task that is not running, or that a failed setup never created, is no reason to stop.
         try { await RustDeskManager.RunAsync("schtasks.exe", $"/End /TN {TaskName}", 15000, CancellationToken.None); } catch { }
-        await RustDeskManager.RunAsync("schtasks.exe", $"/Delete /TN {TaskName} /F", 15000, CancellationToken.None);
+        try { await RustDeskManager.RunAsync("schtasks.exe", $"/Delete /TN {TaskName} /F", 15000, CancellationToken.None); } catch { }
         await RustDeskManager.UninstallAsync(config.RustDeskPath);
         File.Delete(Paths.PermanentConfig);
         return "El soporte remoto quedó deshabilitado.";
