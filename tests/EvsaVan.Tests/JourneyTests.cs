@@ -26,7 +26,8 @@ public sealed class JourneyTests(Stand stand)
 
         string registration = stand.Expect(mark, "/register/", "support_mode=temporary");
         Assert.Contains("media_permission=granted", registration);
-        Assert.Contains("rustdesk_id=" + RustDeskId, stand.Expect(mark, "/heartbeat/", "auto_start=false"));
+        string heartbeat = stand.Expect(mark, "/heartbeat/", "auto_start=false");
+        Assert.Contains("rustdesk_id=" + RustDeskId, heartbeat);
         Assert.True(File.Exists(Paths.TemporaryConfig));
         string update = stand.Queue("{\"action\":\"update_rustdesk\",\"file\":\"rustdesk.exe\"}");
         stand.Expect(mark, $"/actions/{update}/result/", "state=failed", "error=El modo temporal no admite actualización automática de RustDesk.");
@@ -46,7 +47,8 @@ public sealed class JourneyTests(Stand stand)
         string registration = stand.Expect(mark, "/register/", "support_mode=permanent");
         Assert.Contains("auto_start=true", registration);
         Assert.Contains("media_permission=granted", registration);
-        Assert.Contains("rustdesk_id=" + RustDeskId, stand.Expect(mark, "/heartbeat/", "rustdesk_version=1.3.9"));
+        string heartbeat = stand.Expect(mark, "/heartbeat/", "rustdesk_version=1.3.9");
+        Assert.Contains("rustdesk_id=" + RustDeskId, heartbeat);
         Assert.ThrowsAny<JsonException>(() => JsonDocument.Parse(File.ReadAllBytes(Paths.PermanentConfig)));
         Assert.Equal(Stand.ApiBase, SecretStore.Load(Paths.PermanentConfig, true).ApiBase);
         Assert.Contains($"--agent \"{Paths.PermanentConfig}\"", File.ReadAllText(stand.Task + ".cmd"));
