@@ -85,11 +85,12 @@ public sealed class JourneyTests(Stand stand)
         stand.Expect(mark, $"/actions/{restart}/result/", "state=succeeded");
         Assert.Contains("/r /t 30", File.ReadAllText(Path.Combine(stand.Work, "shutdown.log")));
         stand.Expect(mark, $"/actions/{unknown}/result/", "state=failed", "error=Operación no permitida por Elbevan Agent.");
-        int running = Array.IndexOf(stand.Requests, stand.Expect(mark, $"/actions/{inventory}/result/", "state=running"));
-        Assert.Contains("installed_programs", stand.Expect(running, "/heartbeat/"));
         stand.Expect(mark, $"/actions/{update}/result/", "state=succeeded");
         Assert.Empty(Directory.GetFiles(Paths.UpdateDirectory, "rustdesk-*"));
         Assert.NotEqual("", RustDeskId);
+        int running = Array.IndexOf(stand.Requests, stand.Expect(mark, $"/actions/{inventory}/result/", "state=running"));
+        Assert.Contains("installed_programs", stand.Expect(running, "/heartbeat/"));
+        stand.Expect(mark, $"/actions/{inventory}/result/", "state=succeeded");
     }
 
     [Fact]
