@@ -77,14 +77,15 @@ internal static class Program
         await RustDeskManager.InstallApprovedUpdateAsync(installer, registration.RustDesk, config, CancellationToken.None);
         try { File.Delete(installer); } catch { }
 
-        string agent = $"\"{Environment.ProcessPath}\" --agent \"{configPath}\"";
+        string agent = $"--agent \"{configPath}\"";
         if (permanent)
         {
-            await RustDeskManager.RunAsync("schtasks.exe", $"/Create /TN {TaskName} /TR \"{agent.Replace("\"", "\\\"")}\" /SC ONSTART /RU SYSTEM /RL HIGHEST /F", 15000, CancellationToken.None);
+            string command = $"\"{Environment.ProcessPath}\" {agent}".Replace("\"", "\\\"");
+            await RustDeskManager.RunAsync("schtasks.exe", $"/Create /TN {TaskName} /TR \"{command}\" /SC ONSTART /RU SYSTEM /RL HIGHEST /F", 15000, CancellationToken.None);
             await RustDeskManager.RunAsync("schtasks.exe", $"/Run /TN {TaskName}", 15000, CancellationToken.None);
             return "El soporte remoto permanente quedó habilitado.";
         }
-        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"--agent \"{configPath}\" --parent {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"{agent} --parent {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
         return "El soporte remoto está activo. Cierra este mensaje para terminarlo.";
     }
 
