@@ -9,8 +9,6 @@ namespace EvsaVan;
 
 internal static class Program
 {
-    private const string TaskName = "\"Elbevan Agent\"";
-
     [STAThread]
     private static void Main(string[] args)
     {
@@ -81,8 +79,8 @@ internal static class Program
         if (permanent)
         {
             string command = $"\"{Environment.ProcessPath}\" {agent}".Replace("\"", "\\\"");
-            await RustDeskManager.RunAsync("schtasks.exe", $"/Create /TN {TaskName} /TR \"{command}\" /SC ONSTART /RU SYSTEM /RL HIGHEST /F", 15000, CancellationToken.None);
-            await RustDeskManager.RunAsync("schtasks.exe", $"/Run /TN {TaskName}", 15000, CancellationToken.None);
+            await Schtasks($"/Create /TR \"{command}\" /SC ONSTART /RU SYSTEM /RL HIGHEST /F");
+            await Schtasks("/Run");
             return "El soporte remoto permanente quedó habilitado.";
         }
         Process.Start(new ProcessStartInfo(Environment.ProcessPath!, $"{agent} --parent {Process.GetCurrentProcess().Id}") { UseShellExecute = false });
@@ -98,8 +96,8 @@ internal static class Program
         using (var api = new ApiClient(config.ApiBase, config.AgentToken))
             try { await api.DisableAsync(); } catch { }
         // A task that is not running, or that a failed setup never created, is no reason to stop.
-        try { await RustDeskManager.RunAsync("schtasks.exe", $"/End /TN {TaskName}", 15000, CancellationToken.None); } catch { }
-        try { await RustDeskManager.RunAsync("schtasks.exe", $"/Delete /TN {TaskName} /F", 15000, CancellationToken.None); } catch { }
+        try { await Schtasks("/End"); } catch { }
+        try { await Schtasks("/Delete /F"); } catch { }
         await RustDeskManager.UninstallAsync(config.RustDeskPath);
         File.Delete(Paths.PermanentConfig);
         return "El soporte remoto quedó deshabilitado.";
@@ -140,6 +138,12 @@ internal static class Program
             }
             catch (Exception ex) { await api.ReportActionAsync(actionId, "failed", error: ex.Message); }
         }
-        await RustDeskManager.RunAsync("schtasks.exe", $"/Run /TN {TaskName}", 15000, CancellationToken.None);
+        await Schtasks("/Run");
     }
+
+    /// <summary>
+    /// Runs one schtasks.exe operation, such as "/Run", on the agent's task.
+    /// </summary>
+    private static Task<string> Schtasks(string operation) =>
+        RustDeskManager.RunAsync("schtasks.exe", operation + " /TN \"Elbevan Agent\"", 15000, CancellationToken.None);
 }
