@@ -24,12 +24,13 @@ internal sealed class AgentWorker(AgentOptions options, ILogger<AgentWorker> log
         try
         {
             // Without a loadable identity there is nothing to authenticate with, so the worker
-            // ends instead of retrying.
+            // ends, and the host with it, instead of retrying.
             config = SecretStore.Load(_options.ConfigPath, permanent);
         }
         catch (Exception exception)
         {
             _logger.LogError(exception, "No se pudo cargar la identidad del dispositivo");
+            _lifetime.StopApplication();
             return;
         }
         using var api = new ApiClient(config.ApiBase, config.AgentToken);
@@ -39,12 +40,13 @@ internal sealed class AgentWorker(AgentOptions options, ILogger<AgentWorker> log
         while (!stoppingToken.IsCancellationRequested)
         {
             // When the parent process is gone, the agent disables itself on the server, uninstalls
-            // RustDesk and deletes its config; a failed server call does not stop the local
-            // cleanup.
+            // RustDesk, stops the host and deletes its config; a failed server call does not stop
+            // the local cleanup.
             if (_options.ParentPid > 0 && !IsRunning(_options.ParentPid))
             {
                 try { await api.DisableAsync(stoppingToken); } catch { }
                 await RustDeskManager.UninstallAsync(config.RustDeskPath);
+                _lifetime.StopApplication();
                 try { File.Delete(_options.ConfigPath); return; } catch { return; }
             }
             try

@@ -112,10 +112,7 @@ internal static class Program
         builder.Services.AddSingleton(new AgentOptions(configPath, parentPid));
         builder.Services.AddHostedService<AgentWorker>();
         using IHost host = builder.Build();
-        host.Start();
-        host.Services.GetServices<IHostedService>().OfType<AgentWorker>().Single().ExecuteTask!
-            .ContinueWith(_ => host.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication());
-        host.WaitForShutdown();
+        host.Run();
     }
 
     /// <summary>

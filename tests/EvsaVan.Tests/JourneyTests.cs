@@ -35,6 +35,7 @@ public sealed class JourneyTests(Stand stand)
         mark = stand.Requests.Length;
         Stand.Dismiss(() => stand.Requests.Skip(mark).Any(r => r.Contains("/disable/")));
         Stand.WaitFor(() => !File.Exists(Paths.TemporaryConfig) && !Directory.Exists(Path.Combine(stand.Work, "RustDesk")));
+        Stand.WaitFor(() => { using Process agents = stand.Start("pgrep", $"-f \"{Paths.TemporaryConfig}\""); agents.WaitForExit(); return agents.ExitCode == 1; });
     }
 
     [Fact]

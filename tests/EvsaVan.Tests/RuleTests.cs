@@ -64,7 +64,7 @@ public sealed class RuleTests(Stand stand)
     }
 
     [Fact]
-    public void AgentKeepsRunningWhenTheServerIsDown()
+    public void AgentKeepsRunningWhenTheServerIsDownButEndsWithoutAnIdentity()
     {
         string config = Path.Combine(stand.Work, "down.dat");
         SecretStore.Save(config, new AgentConfiguration("https://localhost:5499/api", "token", "", false), false);
@@ -73,5 +73,6 @@ public sealed class RuleTests(Stand stand)
         Stand.WaitFor(() => { lock (log) return log.ToString().Contains("Heartbeat falló"); });
         Assert.False(agent.HasExited);
         agent.Kill();
+        Assert.True(stand.EvsaVan($"--agent \"{Path.Combine(stand.Work, "missing.dat")}\"").WaitForExit(60000));
     }
 }
