@@ -274,9 +274,9 @@ internal static class MachineInfo
         catch { }
 
         // The mere presence of this key signals a pending reboot, so its values are never read.
-        var rebootRequired = Registry.LocalMachine.OpenSubKey(
-            @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") is not null;
-        return new { last_update = lastHotFix, reboot_required = rebootRequired };
+        using var rebootKey = Registry.LocalMachine.OpenSubKey(
+            @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired");
+        return new { last_update = lastHotFix, reboot_required = rebootKey is not null };
     }
 
     private static object? NetworkInfo()
