@@ -200,11 +200,11 @@ internal static class MachineInfo
     private static object[] InstalledPrograms()
     {
         var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-        foreach (var hive in new[] { (RegistryHive.LocalMachine, RegistryView.Registry64), (RegistryHive.LocalMachine, RegistryView.Registry32) })
+        foreach (var (hive, view) in new[] { (RegistryHive.LocalMachine, RegistryView.Registry64), (RegistryHive.LocalMachine, RegistryView.Registry32) })
         {
             try
             {
-                using var baseKey = RegistryKey.OpenBaseKey(hive.Item1, hive.Item2);
+                using var baseKey = RegistryKey.OpenBaseKey(hive, view);
                 using var uninstall = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
                 if (uninstall is null) continue;
                 foreach (var name in uninstall.GetSubKeyNames())
