@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace EvsaVan.Tests;
 
 /// <summary>
-/// Each job run as a new user would: EvsaVan.exe under Mono and Xvfb against the stand-ins.
+/// Each use of EvsaVan run as a new user would: EvsaVan.exe under Mono and Xvfb against the stand-ins.
 /// </summary>
 [Collection("stand")]
 public sealed class JourneyTests(Stand stand)
@@ -18,7 +18,7 @@ public sealed class JourneyTests(Stand stand)
         stand.Removed();
         Process window = stand.EvsaVan("");
         Stand.Click("Solo esta vez");
-        Assert.Equal("", Stand.X("search --name \"^Deshabilitar soporte\""));
+        Assert.Equal("", Stand.Xdotool("search --name \"^Deshabilitar soporte\""));
         Stand.Click("Autorizo c");
         int mark = stand.Requests.Length;
         Stand.Click("Autorizar soporte");
@@ -130,7 +130,7 @@ public sealed class JourneyTests(Stand stand)
         Stand.WaitFor(() => !File.Exists($"/proc/{agent}/cmdline") || File.ReadAllText($"/proc/{agent}/cmdline") == "", 30, "fin del Agent");
         Process window = stand.EvsaVan("");
         Stand.Find("Autorizar soporte");
-        Assert.Equal("", Stand.X("search --name \"^Deshabilitar soporte\""));
+        Assert.Equal("", Stand.Xdotool("search --name \"^Deshabilitar soporte\""));
         window.Kill();
     }
 }

@@ -5,7 +5,7 @@ using System.Text;
 namespace EvsaVan.Tests;
 
 /// <summary>
-/// The rules that the jobs rest on, through the classes that the jobs call.
+/// The rules that EvsaVan rests on, through the classes that its modes call.
 /// </summary>
 [Collection("stand")]
 public sealed class RuleTests(Stand stand)

@@ -97,7 +97,7 @@ public sealed class Stand : IDisposable
         }
     }
 
-    public static string X(string arguments)
+    public static string Xdotool(string arguments)
     {
         using Process process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
         string output = process.StandardOutput.ReadToEnd();
@@ -111,19 +111,19 @@ public sealed class Stand : IDisposable
     public static string Find(string text)
     {
         string id = "";
-        WaitFor(() => (id = X($"search --name \"^{text}\"").Split('\n')[0]) != "", 60, text);
+        WaitFor(() => (id = Xdotool($"search --name \"^{text}\"").Split('\n')[0]) != "", 60, text);
         return id;
     }
 
-    public static void Click(string text) => X($"mousemove --window {Find(text)} 5 8 click 1");
+    public static void Click(string text) => Xdotool($"mousemove --window {Find(text)} 5 8 click 1");
 
     /// <summary>
     /// Clicks OK on the process's message box until it ends.
     /// </summary>
     public static void Dismiss(Func<bool> ended) => WaitFor(() =>
     {
-        string ok = X("search --name \"^OK$\"");
-        if (ok != "") X($"mousemove --window {ok.Split('\n')[0]} 5 5 click 1");
+        string ok = Xdotool("search --name \"^OK$\"");
+        if (ok != "") Xdotool($"mousemove --window {ok.Split('\n')[0]} 5 5 click 1");
         return ended();
     });
 
